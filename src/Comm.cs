@@ -25,16 +25,16 @@ namespace GaltaVel.api
         public static string Html(string strLink,System.Text.Encoding encoding)
         {
 
-            // Detecting the encoding sends its own request, so the page is fetched twice when no
-            // encoding is given.
-            if (encoding == null)
-            {
-                encoding = GetPageEncoding(strLink);
-            }
-            
             string finalResult;
             try
             {
+                // Detecting the encoding sends its own request, so the page is fetched twice when no
+                // encoding is given.
+                if (encoding == null)
+                {
+                    encoding = GetPageEncoding(strLink);
+                }
+
                 //用WebRequest创建对象，这个变量后面要用到
                 WebRequest request = WebRequest.Create(strLink);
 
@@ -153,11 +153,11 @@ namespace GaltaVel.api
         {
             // A null folder means the current directory.
             baseDir = baseDir ?? ".";
-            // Forward slashes are dropped and a trailing backslash is added so "C:\save" does not
+            // Forward slashes become backslashes and a trailing backslash is added so "C:\save" does not
             // accept paths under "C:\saved".
             if (!baseDir.EndsWith(@"\"))
             {
-                baseDir = baseDir.Replace("/", "") + @"\";
+                baseDir = baseDir.Replace("/", @"\") + @"\";
             }
             string root = Path.GetFullPath(baseDir);
             if (!root.EndsWith(@"\"))
@@ -180,7 +180,7 @@ namespace GaltaVel.api
                 }
                 if (!dir.EndsWith(@"\"))
                 {
-                    dir = dir.Replace("/", "") + @"\";
+                    dir = dir.Replace("/", @"\") + @"\";
                 }
                 Uri uri = new Uri(url);
                 string host = uri.Host + "\\";
@@ -213,59 +213,63 @@ namespace GaltaVel.api
 
             WebRequest webrequest = WebRequest.Create(url);
             WebResponse webresponse = webrequest.GetResponse();
-            string strcharSet = null;
-            string charSet = webresponse.Headers["content-type"];
-            if (charSet != null)
+            // The response is released even when reading its body fails partway.
+            using (webresponse)
             {
-                charSet = charSet.ToLower(); 
-                int i = charSet.IndexOf("charset");
-                // A charset token at index 0 is ignored; only a header such as "text/html;
-                // charset=utf-8" passes, and the text after its first "=" gives "utf-8".
-                if (i > 0)                
+                string strcharSet = null;
+                string charSet = webresponse.Headers["content-type"];
+                if (charSet != null)
                 {
-                    strcharSet = charSet.Substring(charSet.IndexOf("=") + 1);
-                }
-            }
-            if (strcharSet == null)
-            {
-                Stream streamReceive = webresponse.GetResponseStream();
-                StreamReader streamReaderReceive = new StreamReader(streamReceive);
-                string read;
-                // The regex matches one line at a time, so a meta tag split across lines is never
-                // found. Group 1 captures an optional opening quote and \1 demands the same
-                // closing quote.
-                System.Text.RegularExpressions.Regex regexCharSet = new System.Text.RegularExpressions.Regex("<meta.*? content=(['\"]?).*?charset=(?<code>[^\\s]+)\\1.*?>", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                while ((read = streamReaderReceive.ReadLine()) != null)
-                {
-                    if (regexCharSet.IsMatch(read))
+                    charSet = charSet.ToLower(); 
+                    int i = charSet.IndexOf("charset");
+                    // A charset token at index 0 is ignored; only a header such as "text/html;
+                    // charset=utf-8" passes, and the text after its first "=" gives "utf-8".
+                    if (i > 0)                
                     {
-                        System.Text.RegularExpressions.Match match = regexCharSet.Match(read);
-                        strcharSet = match.Groups["code"].Value;
-                        break;
+                        strcharSet = charSet.Substring(charSet.IndexOf("=") + 1);
                     }
                 }
-            }
+                if (strcharSet == null)
+                {
+                    Stream streamReceive = webresponse.GetResponseStream();
+                    StreamReader streamReaderReceive = new StreamReader(streamReceive);
+                    string read;
+                    // The regex matches one line at a time, so a meta tag split across lines is never
+                    // found. Group 1 captures an optional opening quote and \1 demands the same
+                    // closing quote.
+                    System.Text.RegularExpressions.Regex regexCharSet = new System.Text.RegularExpressions.Regex("<meta.*? content=(['\"]?).*?charset=(?<code>[^\\s]+)\\1.*?>", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    while ((read = streamReaderReceive.ReadLine()) != null)
+                    {
+                        if (regexCharSet.IsMatch(read))
+                        {
+                            System.Text.RegularExpressions.Match match = regexCharSet.Match(read);
+                            strcharSet = match.Groups["code"].Value;
+                            break;
+                        }
+                    }
+                }
 
-            // ASCII is the result when neither the header nor a meta tag names a charset, or when
-            // the name is unknown to GetEncoding.
-            System.Text.Encoding charSetEncoding = System.Text.Encoding.ASCII;
-            if (strcharSet != null)
-            {
+                // ASCII is the result when neither the header nor a meta tag names a charset, or when
+                // the name is unknown to GetEncoding.
+                System.Text.Encoding charSetEncoding = System.Text.Encoding.ASCII;
+                if (strcharSet != null)
+                {
+                    try
+                    {
+                        charSetEncoding = System.Text.Encoding.GetEncoding(strcharSet);
+                    }
+                    catch
+                    {
+                        charSetEncoding = System.Text.Encoding.ASCII;
+                    }
+                }
                 try
                 {
-                    charSetEncoding = System.Text.Encoding.GetEncoding(strcharSet);
+                    webresponse.Close();
                 }
-                catch
-                {
-                    charSetEncoding = System.Text.Encoding.ASCII;
-                }
+                catch (Exception) { }
+                return charSetEncoding;
             }
-            try
-            {
-                webresponse.Close();
-            }
-            catch (Exception) { }
-            return charSetEncoding;
         }
 
         /// <summary>

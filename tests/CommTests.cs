@@ -65,6 +65,7 @@ namespace GaltaVel.api.Tests
 
             Assert.Equal(page, Comm.Html(url, null));
             Assert.Equal("", Comm.Html(Root + "missing.html", Encoding.UTF8));
+            Assert.Equal("", Comm.Html(Root + "missing.html", null));
         }
 
         [Fact]
@@ -99,6 +100,11 @@ namespace GaltaVel.api.Tests
             Assert.True(Comm.Download(url + "?v=1", "dl"));
             Assert.Equal(body, File.ReadAllBytes(saved));
             Assert.False(Comm.Download(Root + "files/missing.txt", "dl"));
+
+            // 目录中的 "/" 换成 "\"，不被删掉
+            File.Delete(@"dl\sub\127.0.0.1\files\a.txt");
+            Assert.True(Comm.Download(url, "dl/sub"));
+            Assert.Equal(body, File.ReadAllBytes(@"dl\sub\127.0.0.1\files\a.txt"));
         }
 
         [Fact]
