@@ -217,16 +217,15 @@ namespace GaltaVel.api
             using (webresponse)
             {
                 string strcharSet = null;
-                string charSet = webresponse.Headers["content-type"];
-                if (charSet != null)
+                string contentType = webresponse.Headers["content-type"];
+                if (contentType != null)
                 {
-                    charSet = charSet.ToLower(); 
-                    int i = charSet.IndexOf("charset");
+                    contentType = contentType.ToLower(); 
                     // A charset token at index 0 is ignored; only a header such as "text/html;
                     // charset=utf-8" passes, and the text after its first "=" gives "utf-8".
-                    if (i > 0)                
+                    if (contentType.IndexOf("charset") > 0)                
                     {
-                        strcharSet = charSet.Substring(charSet.IndexOf("=") + 1);
+                        strcharSet = contentType.Substring(contentType.IndexOf("=") + 1);
                     }
                 }
                 if (strcharSet == null)
